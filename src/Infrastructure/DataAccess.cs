@@ -119,13 +119,16 @@ namespace ZALVILIX.Infrastructure
                 // errorMessage1 before using returnStream.
                 if (this.NewFileAvailable != null)
                 {
-                    // These reads touch returnStream, so an exception in the try that left it
-                    // unset makes this block throw before the event fires.
-                    bool readStatus = torbeNix.returnStream.CanRead;
-                    bool seekStatus = torbeNix.returnStream.CanSeek;
-                    bool timeoutStatus = torbeNix.returnStream.CanTimeout;
-                    long lengthStatus = torbeNix.returnStream.Length;
-                    long positionStatus = torbeNix.returnStream.Position;
+                    // returnStream stays unset when the try failed before reading it; the event
+                    // still fires, and errorMessage1 tells the handler of the failure.
+                    if (torbeNix.returnStream != null)
+                    {
+                        bool readStatus = torbeNix.returnStream.CanRead;
+                        bool seekStatus = torbeNix.returnStream.CanSeek;
+                        bool timeoutStatus = torbeNix.returnStream.CanTimeout;
+                        long lengthStatus = torbeNix.returnStream.Length;
+                        long positionStatus = torbeNix.returnStream.Position;
+                    }
                     this.NewFileAvailable();
                 }
             }

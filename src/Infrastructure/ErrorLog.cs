@@ -1,7 +1,6 @@
 using Windows.Storage;
 using System;
 using System.Text;
-using Windows.System.Threading;
 
 namespace ZALVILIX.Infrastructure
 {
@@ -56,6 +55,7 @@ namespace ZALVILIX.Infrastructure
                     }
 
                     lError.Append(" ");  // Separate out each debug line
+                    System.Diagnostics.Debug.WriteLine(lError.ToString());
                 }
             }
             catch

@@ -8,6 +8,7 @@ using Windows.UI.Xaml.Markup;
 using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml.Media;
 using Windows.Foundation;
+using Windows.Foundation.Metadata;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.Phone.UI.Input;
 
@@ -63,6 +64,66 @@ namespace ZALVILIX
             _popup = popup;
             _torbeNix = torbeNix;
             _interstitial = interstitial;
+        }
+
+        /// <summary>
+        /// Shows what the constructor's flags ask for and collapses the rest: the click-through page in
+        /// webView with its back button, or the interstitial ad itself with its message and close button.
+        /// </summary>
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            LayoutRoot.Background = _backgroundRequested;
+
+            webView.Visibility = _webViewUsed ? Visibility.Visible : Visibility.Collapsed;
+            webViewBackButton.Visibility = webView.Visibility;
+            // The spinner shows until webView_NavigationCompleted hides it.
+            progressSpinnerWebView.Visibility = webView.Visibility;
+            if (_webViewUsed)
+                webView.Navigate(new Uri(_adImageUrl));
+
+            interstitialView.Visibility = Visibility.Collapsed;
+            imageInterstitialAdIMage.Visibility = _imageAdUsed ? Visibility.Visible : Visibility.Collapsed;
+            if (_imageAdUsed)
+            {
+                // The rectangle lies on top of interstitialView and takes the taps on the ad.
+                if (_torbeNix != null && _torbeNix.AdType == "RICHMEDIA")
+                {
+                    imageInterstitialAdIMage.Fill = new SolidColorBrush(Windows.UI.Colors.Transparent);
+                    interstitialView.Visibility = Visibility.Visible;
+                    interstitialView.NavigateToString(_torbeNix.MediaData);
+                }
+                else
+                {
+                    imageInterstitialAdIMage.Fill = new ImageBrush { ImageSource = _adImage ?? new BitmapImage(new Uri(_adImageUrl)), Stretch = Stretch.Uniform };
+                }
+            }
+
+            textBlockMessage.Visibility = _textBlockMessageUsed ? Visibility.Visible : Visibility.Collapsed;
+            textBlockMessage.Text = _messageText;
+            buttonCloseAd.Visibility = _buttonClosedUsed ? Visibility.Visible : Visibility.Collapsed;
+            rectangleButtonStrip.Visibility = buttonCloseAd.Visibility;
+
+            // HardwareButtons is absent on devices without a back button.
+            if (_popup != null && ApiInformation.IsTypePresent("Windows.Phone.UI.Input.HardwareButtons"))
+                HardwareButtons.BackPressed += HardwareButtons_BackPressed;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (_popup != null && ApiInformation.IsTypePresent("Windows.Phone.UI.Input.HardwareButtons"))
+                HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
+        }
+
+        /// <summary>
+        /// Called once the viewer's popup has closed: lets go of the pages its web views hold and of the
+        /// back button.
+        /// </summary>
+        public void Close()
+        {
+            UserControl_Unloaded(this, null);
+            interstitialView.NavigationStarting -= webView_NavigationStarting;
+            webView.NavigateToString(string.Empty);
+            interstitialView.NavigateToString(string.Empty);
         }
 
         /// <summary>

@@ -882,6 +882,7 @@ namespace ZALVILIX
                 // Locks rotation to the current shape while the full-screen ad is shown. For
                 // example, 480 wide by 800 high gives Portrait, and a square window gives
                 // Landscape. popup_Closed restores App.OldAutoRotationPreferences.
+                App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
                 if (h > w)
                 {
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;

@@ -5,6 +5,7 @@ namespace ZALVILIX
     using System;
     using System.Diagnostics;
     using System.Threading;
+    using System.Threading.Tasks;
     using Windows.ApplicationModel.Core;
     using Windows.Graphics.Display;
     using Windows.UI.Core;
@@ -13,6 +14,7 @@ namespace ZALVILIX
     using Windows.UI.Xaml.Controls.Primitives;
     using Windows.UI.Xaml.Input;
     using Windows.UI.Xaml.Media.Animation;
+    using Windows.UI.Xaml.Media.Imaging;
 
     /// <summary>
     /// The TorbeNixViewer makes it easy to display ad banners in your app.
@@ -859,6 +861,8 @@ namespace ZALVILIX
                 // The rotation preference is fixed to the window's current shape while the
                 // advertiser's page is shown. For example, a 480 x 800 window gives Portrait. A
                 // square window gives Landscape, because the test is strictly greater-than.
+                // popup_Closed puts back the preference saved here.
+                App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
                 if (height > width)
                 {
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
@@ -886,8 +890,8 @@ namespace ZALVILIX
                 // The ad source is disposed while the advertiser's page is open. After this,
                 // torbeNix is used again only by StartAds or by a property setter.
                 torbeNix.Dispose();
-                // The spinner is left visible behind the popup. Nothing in this file hides it
-                // again.
+                // The spinner is left visible behind the popup until torbeNix_NewAdAvailable
+                // shows the next ad.
                 progressSpinner.Visibility = Visibility.Visible;
             }
         }
@@ -896,6 +900,102 @@ namespace ZALVILIX
         {
             // Closing only hides the popup. The Popup instance is kept for the next click-through.
             this.popup.IsOpen = false;
+        }
+
+        /// <summary>
+        /// TorbeNix raises NewAdAvailable through the dispatcher, so this runs on the UI thread.
+        /// Errors arrive here too, since the control does not subscribe GetAdError.
+        /// </summary>
+        private void torbeNix_NewAdAvailable(object sender, EventArgs e)
+        {
+            lock (showAdLock)
+            {
+                try
+                {
+                    if (torbeNix.Status == "error")
+                    {
+                        if (AdError != null)
+                        {
+                            AdError(this, torbeNix.ErrorCode, torbeNix.ErrorDescription);
+                        }
+                        if (ShowErrors)
+                        {
+                            imageAdImage.Visibility = Visibility.Collapsed;
+                            textPanel.Visibility = Visibility.Visible;
+                            textPanel.Background = this.Background;
+                            textBlockText.Text = torbeNix.ErrorDescription;
+                            webView.Visibility = Visibility.Collapsed;
+                        }
+                        return;
+                    }
+
+                    // Only the surface for the ad's type stays visible. The spinner that
+                    // showClickThruAd left up is hidden with the rest.
+                    imageAdImage.Visibility = Visibility.Collapsed;
+                    textPanel.Visibility = Visibility.Collapsed;
+                    webView.Visibility = Visibility.Collapsed;
+                    rectangleForGestures.Visibility = Visibility.Collapsed;
+                    progressSpinner.Visibility = Visibility.Collapsed;
+                    if (torbeNix.AdType == "IMG")
+                    {
+                        var bitmap = new BitmapImage(new Uri(torbeNix.AdImageUri));
+                        bitmap.ImageOpened += (s, args) => { imageHeight = bitmap.PixelHeight; imageWidth = bitmap.PixelWidth; };
+                        imageAdImage.Source = bitmap;
+                        imageAdImage.Visibility = Visibility.Visible;
+                        displayControl = "imageAdImage";
+                    }
+                    else if (torbeNix.AdType == "TXT")
+                    {
+                        textBlockText.Text = torbeNix.AdText;
+                        textPanel.Visibility = Visibility.Visible;
+                        displayControl = "textBlockText";
+                    }
+                    else
+                    {
+                        webView.NavigateToString(torbeNix.MediaData);
+                        webView.Visibility = Visibility.Visible;
+                        rectangleForGestures.Visibility = Visibility.Visible;
+                        displayControl = "webView";
+                    }
+                    BannerBackground.Apply(_background, webViewPanel);
+
+                    // A tap now opens the advertiser's page.
+                    adClickThruUri = torbeNix.Uri;
+                    contentType = torbeNix.AdType;
+                    adCounter++;
+                    showAd();
+                    if (NewAdAvailable != null)
+                    {
+                        NewAdAvailable(this, e);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ZALVILIX.Infrastructure.ErrorLog.PutError("Failure while displaying ad", ex.Message, ex.StackTrace, "", torbeNix);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs on the UI thread: puts the rotation preference back, releases the popup and the viewer,
+        /// then asks for ads again after a pause in which the cached ad stays shown.
+        /// </summary>
+        private async void popup_Closed(object sender, object e)
+        {
+            await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            {
+                DisplayInformation.AutoRotationPreferences = App.OldAutoRotationPreferences;
+                adViewer.WebViewButtonCloseTap -= adViewer_WebViewButtonCloseTap;
+                popup.IsOpen = false;
+                popup.Closed -= popup_Closed;
+
+                popup = null;
+                adViewer.Close();
+                adViewer = null;
+
+                await Task.Delay(25000);
+                torbeNix.GetAd();
+            });
         }
 
         private void rectangleForGestures_Tapped(object sender, TappedRoutedEventArgs e)

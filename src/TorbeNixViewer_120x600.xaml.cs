@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using Windows.ApplicationModel.Core;
 using Windows.Foundation;
 using Windows.Graphics.Display;
@@ -742,7 +743,8 @@ namespace ZALVILIX
             {
                 // Pins rotation to whatever the window's current shape is, so the overlay keeps
                 // the orientation it opened in; a tall window (height greater than width) locks to
-                // portrait.
+                // portrait. popup_Closed puts back the preference saved here.
+                App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
                 Rect bounds = Window.Current.Bounds;
                 if (bounds.Height > bounds.Width)
                 {
@@ -780,6 +782,102 @@ namespace ZALVILIX
         void adViewer_WebViewButtonCloseTap(object sender, RoutedEventArgs e)
         {
             popup.IsOpen = false;
+        }
+
+        /// <summary>
+        /// TorbeNix raises NewAdAvailable through the dispatcher, so this runs on the UI thread.
+        /// Errors arrive here too, since the control does not subscribe GetAdError.
+        /// </summary>
+        private void torbeNix_NewAdAvailable(object sender, EventArgs e)
+        {
+            lock (showAdLock)
+            {
+                try
+                {
+                    if (torbeNix.Status == "error")
+                    {
+                        if (AdError != null)
+                        {
+                            AdError(this, torbeNix.ErrorCode, torbeNix.ErrorDescription);
+                        }
+                        if (ShowErrors)
+                        {
+                            imageAdImage.Visibility = Visibility.Collapsed;
+                            textPanel.Visibility = Visibility.Visible;
+                            textPanel.Background = this.Background;
+                            textBlockText.Text = torbeNix.ErrorDescription;
+                            webView.Visibility = Visibility.Collapsed;
+                        }
+                        return;
+                    }
+
+                    // Only the surface for the ad's type stays visible. The spinner that
+                    // showClickThruAd left up is hidden with the rest.
+                    imageAdImage.Visibility = Visibility.Collapsed;
+                    textPanel.Visibility = Visibility.Collapsed;
+                    webView.Visibility = Visibility.Collapsed;
+                    rectangleForGestures.Visibility = Visibility.Collapsed;
+                    progressSpinner.Visibility = Visibility.Collapsed;
+                    if (torbeNix.AdType == "IMG")
+                    {
+                        var bitmap = new Windows.UI.Xaml.Media.Imaging.BitmapImage(new Uri(torbeNix.AdImageUri));
+                        bitmap.ImageOpened += (s, args) => { imageHeight = bitmap.PixelHeight; imageWidth = bitmap.PixelWidth; };
+                        imageAdImage.Source = bitmap;
+                        imageAdImage.Visibility = Visibility.Visible;
+                        displayControl = "imageAdImage";
+                    }
+                    else if (torbeNix.AdType == "TXT")
+                    {
+                        textBlockText.Text = torbeNix.AdText;
+                        textPanel.Visibility = Visibility.Visible;
+                        displayControl = "textBlockText";
+                    }
+                    else
+                    {
+                        webView.NavigateToString(torbeNix.MediaData);
+                        webView.Visibility = Visibility.Visible;
+                        rectangleForGestures.Visibility = Visibility.Visible;
+                        displayControl = "webView";
+                    }
+                    BannerBackground.Apply(_background, webViewPanel);
+
+                    // A tap now opens the advertiser's page.
+                    adClickThruUri = torbeNix.Uri;
+                    contentType = torbeNix.AdType;
+                    adCounter++;
+                    showAd();
+                    if (NewAdAvailable != null)
+                    {
+                        NewAdAvailable(this, e);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.PutError("Failure while displaying ad", ex.Message, ex.StackTrace, "", torbeNix);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs on the UI thread: puts the rotation preference back, releases the popup and the viewer,
+        /// then asks for ads again after a pause in which the cached ad stays shown.
+        /// </summary>
+        private async void popup_Closed(object sender, object e)
+        {
+            await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            {
+                DisplayInformation.AutoRotationPreferences = App.OldAutoRotationPreferences;
+                adViewer.WebViewButtonCloseTap -= adViewer_WebViewButtonCloseTap;
+                popup.IsOpen = false;
+                popup.Closed -= popup_Closed;
+
+                popup = null;
+                adViewer.Close();
+                adViewer = null;
+
+                await Task.Delay(25000);
+                torbeNix.GetSkyAd();
+            });
         }
 
         private void rectangleForGestures_Tapped(object sender, Windows.UI.Xaml.Input.TappedRoutedEventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Windows.UI;
 using Windows.UI.Popups;
 using Windows.UI.Xaml;
@@ -646,7 +647,9 @@ namespace ZALVILIX
                 var h = bounds.Height;
                 var w = bounds.Width;
 
-                // A square window (h equal to w) locks to landscape.
+                // A square window (h equal to w) locks to landscape. popup_Closed puts back the
+                // preference saved here.
+                App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
                 if (h > w)
                 {
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
@@ -687,6 +690,102 @@ namespace ZALVILIX
         {
             // Close the popup
             this.popup.IsOpen = false;
+        }
+
+        /// <summary>
+        /// TorbeNix raises NewAdAvailable through the dispatcher, so this runs on the UI thread.
+        /// Errors arrive here too, since the control does not subscribe GetAdError.
+        /// </summary>
+        private void torbeNix_NewAdAvailable(object sender, EventArgs e)
+        {
+            lock (this.showAdLock)
+            {
+                try
+                {
+                    if (this.torbeNix.Status == "error")
+                    {
+                        if (this.AdError != null)
+                        {
+                            this.AdError(this, this.torbeNix.ErrorCode, this.torbeNix.ErrorDescription);
+                        }
+                        if (this.ShowErrors)
+                        {
+                            this.imageAdImage.Visibility = Visibility.Collapsed;
+                            this.textPanel.Visibility = Visibility.Visible;
+                            this.textPanel.Background = this.Background;
+                            this.textBlockText.Text = this.torbeNix.ErrorDescription;
+                            this.webView.Visibility = Visibility.Collapsed;
+                        }
+                        return;
+                    }
+
+                    // Only the surface for the ad's type stays visible. The spinner that
+                    // showClickThruAd left up is hidden with the rest.
+                    this.imageAdImage.Visibility = Visibility.Collapsed;
+                    this.textPanel.Visibility = Visibility.Collapsed;
+                    this.webView.Visibility = Visibility.Collapsed;
+                    this.rectangleForGestures.Visibility = Visibility.Collapsed;
+                    this.progressSpinner.Visibility = Visibility.Collapsed;
+                    if (this.torbeNix.AdType == "IMG")
+                    {
+                        var bitmap = new BitmapImage(new Uri(this.torbeNix.AdImageUri));
+                        bitmap.ImageOpened += (s, args) => { this.imageHeight = bitmap.PixelHeight; this.imageWidth = bitmap.PixelWidth; };
+                        this.imageAdImage.Source = bitmap;
+                        this.imageAdImage.Visibility = Visibility.Visible;
+                        this.displayControl = "imageAdImage";
+                    }
+                    else if (this.torbeNix.AdType == "TXT")
+                    {
+                        this.textBlockText.Text = this.torbeNix.AdText;
+                        this.textPanel.Visibility = Visibility.Visible;
+                        this.displayControl = "textBlockText";
+                    }
+                    else
+                    {
+                        this.webView.NavigateToString(this.torbeNix.MediaData);
+                        this.webView.Visibility = Visibility.Visible;
+                        this.rectangleForGestures.Visibility = Visibility.Visible;
+                        this.displayControl = "webView";
+                    }
+                    BannerBackground.Apply(this._background, this.webViewPanel);
+
+                    // A tap now opens the advertiser's page.
+                    this.adClickThruUri = this.torbeNix.Uri;
+                    this.contentType = this.torbeNix.AdType;
+                    this.adCounter++;
+                    this.showAd();
+                    if (this.NewAdAvailable != null)
+                    {
+                        this.NewAdAvailable(this, e);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.PutError("Failure while displaying ad", ex.Message, ex.StackTrace, "", this.torbeNix);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs on the UI thread: puts the rotation preference back, releases the popup and the viewer,
+        /// then asks for ads again after a pause in which the cached ad stays shown.
+        /// </summary>
+        private async void popup_Closed(object sender, object e)
+        {
+            await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            {
+                DisplayInformation.AutoRotationPreferences = App.OldAutoRotationPreferences;
+                this.adViewer.WebViewButtonCloseTap -= adViewer_WebViewButtonCloseTap;
+                this.popup.IsOpen = false;
+                this.popup.Closed -= this.popup_Closed;
+
+                this.popup = null;
+                this.adViewer.Close();
+                this.adViewer = null;
+
+                await Task.Delay(25000);
+                this.torbeNix.GetMedRectAd();
+            });
         }
 
         private void rectangleForGestures_Tapped(Object sender, TappedRoutedEventArgs e)

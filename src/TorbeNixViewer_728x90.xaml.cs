@@ -924,6 +924,80 @@ namespace ZALVILIX
         }
 
         /// <summary>
+        /// TorbeNix raises NewAdAvailable through the dispatcher, so this runs on the UI thread.
+        /// Errors arrive here too, since the control does not subscribe GetAdError.
+        /// </summary>
+        private void torbeNix_NewAdAvailable(object sender, EventArgs e)
+        {
+            lock (this.showAdLock)
+            {
+                try
+                {
+                    if (this.torbeNix.Status == "error")
+                    {
+                        if (this.AdError != null)
+                        {
+                            this.AdError(this, this.torbeNix.ErrorCode, this.torbeNix.ErrorDescription);
+                        }
+                        if (this.ShowErrors)
+                        {
+                            this.imageAdImage.Visibility = Visibility.Collapsed;
+                            this.textPanel.Visibility = Visibility.Visible;
+                            this.textPanel.Background = this.Background;
+                            this.textBlockText.Text = this.torbeNix.ErrorDescription;
+                            this.webView.Visibility = Visibility.Collapsed;
+                        }
+                        return;
+                    }
+
+                    // Only the surface for the ad's type stays visible. The spinner that
+                    // showClickThruAd left up is hidden with the rest.
+                    this.imageAdImage.Visibility = Visibility.Collapsed;
+                    this.textPanel.Visibility = Visibility.Collapsed;
+                    this.webView.Visibility = Visibility.Collapsed;
+                    this.rectangleForGestures.Visibility = Visibility.Collapsed;
+                    this.progressSpinner.Visibility = Visibility.Collapsed;
+                    if (this.torbeNix.AdType == "IMG")
+                    {
+                        var bitmap = new Windows.UI.Xaml.Media.Imaging.BitmapImage(new Uri(this.torbeNix.AdImageUri));
+                        bitmap.ImageOpened += (s, args) => { this.imageHeight = bitmap.PixelHeight; this.imageWidth = bitmap.PixelWidth; };
+                        this.imageAdImage.Source = bitmap;
+                        this.imageAdImage.Visibility = Visibility.Visible;
+                        this.displayControl = "imageAdImage";
+                    }
+                    else if (this.torbeNix.AdType == "TXT")
+                    {
+                        this.textBlockText.Text = this.torbeNix.AdText;
+                        this.textPanel.Visibility = Visibility.Visible;
+                        this.displayControl = "textBlockText";
+                    }
+                    else
+                    {
+                        this.webView.NavigateToString(this.torbeNix.MediaData);
+                        this.webView.Visibility = Visibility.Visible;
+                        this.rectangleForGestures.Visibility = Visibility.Visible;
+                        this.displayControl = "webView";
+                    }
+                    BannerBackground.Apply(this._background, this.webViewPanel);
+
+                    // A tap now opens the advertiser's page.
+                    this.adClickThruUri = this.torbeNix.Uri;
+                    this.contentType = this.torbeNix.AdType;
+                    this.adCounter++;
+                    this.showAd();
+                    if (this.NewAdAvailable != null)
+                    {
+                        this.NewAdAvailable(this, e);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Infrastructure.ErrorLog.PutError("Failure while displaying ad", ex.Message, ex.StackTrace, "", this.torbeNix);
+                }
+            }
+        }
+
+        /// <summary>
         /// Cleanup runs on the UI thread. It restores rotation, detaches both handlers and releases
         /// the viewer and popup, so the next tap builds fresh ones.
         /// </summary>

@@ -888,7 +888,7 @@ namespace ZALVILIX
                 popup.IsOpen = true;
                 popup.Closed += popup_Closed;
                 // The ad source is disposed while the advertiser's page is open. After this,
-                // torbeNix is used again only by StartAds or by a property setter.
+                // torbeNix is used again by popup_Closed, StartAds or a property setter.
                 torbeNix.Dispose();
                 // The spinner is left visible behind the popup until torbeNix_NewAdAvailable
                 // shows the next ad.

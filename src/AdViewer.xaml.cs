@@ -121,7 +121,6 @@ namespace ZALVILIX
         public void Close()
         {
             UserControl_Unloaded(this, null);
-            interstitialView.NavigationStarting -= webView_NavigationStarting;
             webView.NavigateToString(string.Empty);
             interstitialView.NavigateToString(string.Empty);
         }
@@ -209,12 +208,13 @@ namespace ZALVILIX
         }
         /// <summary>
         /// Any absolute URI the page tries to open is cancelled here and passed to the interstitial
-        /// as its click-through target, so the ad's links never load inside this web view. Needs a
+        /// as its click-through target, so the ad's links never load inside this web view. A
+        /// navigation with no Uri, such as the ad's own NavigateToString, goes ahead. Needs a
         /// non-null interstitial whenever the page can navigate.
         /// </summary>
         private void webView_NavigationStarting(WebView sender, WebViewNavigationStartingEventArgs args)
         {
-            if (args.Uri.IsAbsoluteUri)
+            if (args.Uri != null && args.Uri.IsAbsoluteUri)
             {
                 _interstitial.adClickThruUri = args.Uri.ToString();
                 args.Cancel = true;

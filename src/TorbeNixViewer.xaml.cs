@@ -1009,9 +1009,9 @@ namespace ZALVILIX
         private void webView_NavigationStarting(WebView sender,
         WebViewNavigationStartingEventArgs args)
         {
-            // Only absolute URIs are taken as click-throughs. Other navigations go ahead inside
-            // the banner's WebView as usual.
-            if (args.Uri.IsAbsoluteUri)
+            // Only absolute URIs are taken as click-throughs. Other navigations, and those with no
+            // Uri such as the ad's own NavigateToString, go ahead inside the banner's WebView.
+            if (args.Uri != null && args.Uri.IsAbsoluteUri)
             {
                 adClickThruUri = args.Uri.ToString();
                 // Cancelling keeps the advertiser's page out of the small banner WebView. The page

@@ -889,11 +889,12 @@ namespace ZALVILIX
         /// <summary>
         /// An absolute navigation inside the ad's web view is cancelled and treated as a
         /// click-through, so the advertiser's page opens in the overlay rather than inside the
-        /// small ad area.
+        /// small ad area. Any other navigation, one with no Uri such as the ad's own
+        /// NavigateToString included, goes ahead in the web view.
         /// </summary>
         private void webView_NavigationStarting(WebView sender, WebViewNavigationStartingEventArgs args)
         {
-            if (args.Uri.IsAbsoluteUri)
+            if (args.Uri != null && args.Uri.IsAbsoluteUri)
             {
                 adClickThruUri = args.Uri.ToString();
                 args.Cancel = true;

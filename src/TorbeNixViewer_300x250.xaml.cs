@@ -798,9 +798,9 @@ namespace ZALVILIX
 
         private void webView_NavigationStarting(Windows.UI.Xaml.Controls.WebView sender, Windows.UI.Xaml.Controls.WebViewNavigationStartingEventArgs args)
         {
-            // Only absolute addresses are taken over; relative navigations continue inside the
-            // WebView.
-            if (args.Uri.IsAbsoluteUri)
+            // Only absolute addresses are taken over; relative navigations, and those with no Uri
+            // such as the ad's own NavigateToString, continue inside the WebView.
+            if (args.Uri != null && args.Uri.IsAbsoluteUri)
             {
                 this.adClickThruUri = args.Uri.ToString();
                 // Cancelling keeps the click-through page from loading inside the ad area; it

@@ -1037,12 +1037,12 @@ namespace ZALVILIX
 
         /// <summary>
         /// Only absolute URIs are captured. The navigation is cancelled and the target is opened in
-        /// the full-screen popup instead of in the banner's web view. Relative navigations proceed
-        /// normally.
+        /// the full-screen popup instead of in the banner's web view. Relative navigations, and
+        /// those with no Uri such as the ad's own NavigateToString, proceed normally.
         /// </summary>
         private void webView_NavigationStarting(WebView sender, WebViewNavigationStartingEventArgs args)
         {
-            if (args.Uri.IsAbsoluteUri)
+            if (args.Uri != null && args.Uri.IsAbsoluteUri)
             {
                 this.adClickThruUri = args.Uri.ToString();
                 args.Cancel = true;

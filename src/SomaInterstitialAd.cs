@@ -263,7 +263,9 @@ namespace ZALVILIX {
                 torbeNix = new TorbeNix();
             }
             // The handler removes itself on first call, so it is attached again here for each
-            // load; otherwise only the first load would ever be reported.
+            // load; otherwise only the first load would ever be reported. Removing it first keeps
+            // one handler when a load starts before the previous one was answered.
+            torbeNix.NewAdAvailable -= torbeNix_NewAdAvailable;
             torbeNix.NewAdAvailable += torbeNix_NewAdAvailable;
 
             torbeNix.Adspace = _adspace;
@@ -446,8 +448,8 @@ namespace ZALVILIX {
         }
 
         /// <summary>
-        /// Closing the target page clears the ad's URI and ends the whole interstitial, raising
-        /// AdClosed.
+        /// Closing the target page clears the ad's URI and the click-through URI taken from it, so
+        /// the next ad opens its own page, and ends the whole interstitial, raising AdClosed.
         /// </summary>
         private void adClickPopup_Closed(object sender, Object e) {
             if (adClickPopup != null) {
@@ -455,6 +457,7 @@ namespace ZALVILIX {
             }
 
             torbeNix.Uri = string.Empty;
+            this.adClickThruUri = string.Empty;
             CloseInterstitial();
         }
 

@@ -138,8 +138,14 @@ namespace ZALVILIX
             }
 
             // Listening to window visibility lets ads pause while the app is hidden and resume
-            // when it returns. Loaded can run more than once, and each run adds another handler.
+            // when it returns. UserControl_Unloaded removes the handler again, so a control that is
+            // loaded more than once keeps one handler, and one taken off the page is let go.
             Windows.UI.Xaml.Window.Current.VisibilityChanged += Current_VisibilityChanged;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Windows.UI.Xaml.Window.Current.VisibilityChanged -= Current_VisibilityChanged;
         }
 
         private void Current_VisibilityChanged(object sender, Windows.UI.Core.VisibilityChangedEventArgs e)
@@ -631,14 +637,19 @@ namespace ZALVILIX
                 */
                 torbeNix = new TorbeNix();
             }
-            // This handler is removed again in StopAds and Dispose.
+            // This handler is removed again in StopAds and Dispose. Removing it first keeps one
+            // handler when StartAds runs twice without StopAds.
+            torbeNix.NewAdAvailable -= torbeNix_NewAdAvailable;
             torbeNix.NewAdAvailable += torbeNix_NewAdAvailable;
 
             /* 
             * Init values before requaesting a Ad.
             */
-            _adSpaceHeight = 100;
-            // 480 is used only if neither the app nor Loaded has given a width.
+            // 100 and 480 are used only if neither the app nor Loaded has given a height or a width.
+            if (_adSpaceHeight == 0)
+            {
+                _adSpaceHeight = 100;
+            }
             if (_adSpaceWidth == 0)
             {
                 _adSpaceWidth = 480;
@@ -886,6 +897,8 @@ namespace ZALVILIX
                 // Add the WebView page to the popup.
                 popup.Child = adViewer;
                 popup.IsOpen = true;
+                // Removed first, so a popup opened again before it closed keeps one Closed handler.
+                popup.Closed -= popup_Closed;
                 popup.Closed += popup_Closed;
                 // The ad source is disposed while the advertiser's page is open. After this,
                 // torbeNix is used again by popup_Closed, StartAds or a property setter.

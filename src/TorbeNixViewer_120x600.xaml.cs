@@ -106,8 +106,14 @@ namespace ZALVILIX
                 _adInterval = 60000;
             }
             // Ads start and stop with window visibility: showing the window restarts a stopped
-            // control and hiding it stops a started one.
+            // control and hiding it stops a started one. UserControl_Unloaded unsubscribes, so a
+            // reloaded control keeps one handler and one taken off the page is let go.
             Window.Current.VisibilityChanged += new WindowVisibilityChangedEventHandler(Current_VisibilityChanged);
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Window.Current.VisibilityChanged -= new WindowVisibilityChangedEventHandler(Current_VisibilityChanged);
         }
 
         /// <summary>
@@ -547,13 +553,16 @@ namespace ZALVILIX
                 torbeNix = new TorbeNix();
             }
 
-            // Subscribes on every call; StopAds and Dispose remove the handler, so a start without
-            // a stop in between leaves it attached twice.
+            // Subscribes on every call after removing any earlier subscription, as StopAds and
+            // Dispose do, so a start without a stop in between keeps it attached once.
+            torbeNix.NewAdAvailable -= new TorbeNix.OnNewAdAvailable(torbeNix_NewAdAvailable);
             torbeNix.NewAdAvailable += new TorbeNix.OnNewAdAvailable(torbeNix_NewAdAvailable);
 
-            // Height is always forced to 100 here, overriding AdSpaceHeight and the laid-out
-            // height picked up in UserControl_Loaded.
-            _adSpaceHeight = 100;   //fixed
+            // 100 is used only if neither AdSpaceHeight nor UserControl_Loaded gave a height.
+            if (_adSpaceHeight == 0)
+            {
+                _adSpaceHeight = 100;
+            }
             if (_adSpaceWidth == 0)
             {
                 _adSpaceWidth = 480;
@@ -768,8 +777,9 @@ namespace ZALVILIX
 
                 popup.Child = adViewer;
                 popup.IsOpen = true;
-                // Subscribes again on every click, so a popup opened more than once ends up with
-                // several Closed handlers attached.
+                // Subscribes on every click after removing any earlier subscription, so a popup
+                // opened again before it closed keeps one Closed handler.
+                popup.Closed -= new EventHandler<Object>(popup_Closed);
                 popup.Closed += new EventHandler<Object>(popup_Closed);
 
                 // Ad fetching is disposed while the overlay is open, and the spinner is shown in

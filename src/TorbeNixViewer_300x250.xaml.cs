@@ -114,8 +114,7 @@ namespace ZALVILIX
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            // Zero means the host set no size, so the laid-out size is used. StartAds later
-            // overwrites the height with 100 regardless.
+            // Zero means the host set no size, so the laid-out size is used.
             if (_adSpaceHeight == 0)
             {
                 _adSpaceHeight = (int)ActualHeight;
@@ -134,6 +133,13 @@ namespace ZALVILIX
             // wire up event handling when the app is suspended so we can remove timer (needed on Windows 8.1)
             Window.Current.VisibilityChanged += Current_VisibilityChanged;
 
+        }
+
+        // UserControl_Loaded subscribes again, so a reloaded control keeps one handler and one taken
+        // off the page is let go.
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Window.Current.VisibilityChanged -= Current_VisibilityChanged;
         }
 
         /// <summary>
@@ -459,13 +465,16 @@ namespace ZALVILIX
                 torbeNix = new TorbeNix();
             }
 
-	    // Runs on every start; StopAds and Dispose remove this handler, which keeps a start after
-	    // a stop from adding a second subscription.
+	    // Runs on every start; removing it first, as StopAds and Dispose do, keeps a second
+	    // start, with or without a stop between, from adding a second subscription.
+	    torbeNix.NewAdAvailable -= torbeNix_NewAdAvailable;
 	    torbeNix.NewAdAvailable += torbeNix_NewAdAvailable;
 
-            // Height is always forced to 100 here, overriding both the host value and the one
-            // taken in UserControl_Loaded.
-            this._adSpaceHeight = 100;
+            // 100 is used only when neither the host nor UserControl_Loaded gave a height.
+            if (this._adSpaceHeight == 0)
+            {
+                this._adSpaceHeight = 100;
+            }
 
             if (this._adSpaceWidth == 0)
             {
@@ -675,7 +684,8 @@ namespace ZALVILIX
                 this.popup.Child = this.adViewer;
                 this.popup.IsOpen = true;
 
-                // Wire up event handling for the click thru popup
+                // Wire up event handling for the click thru popup, once while it is open
+                this.popup.Closed -= popup_Closed;
                 this.popup.Closed += popup_Closed;
 
                 // stop ads so they aren't refreshing behind the popup

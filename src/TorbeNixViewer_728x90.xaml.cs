@@ -124,9 +124,14 @@ namespace ZALVILIX
             {
                 this._adInterval = 60000;
             }
-            // Subscribes on every Loaded. If the control is loaded more than once, the visibility
-            // handler runs once per subscription.
+            // Subscribes on every Loaded, and UserControl_Unloaded unsubscribes, so a control loaded
+            // more than once keeps one handler and one taken off the page is let go.
             Windows.UI.Xaml.Window.Current.VisibilityChanged += Current_VisibilityChanged;
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Windows.UI.Xaml.Window.Current.VisibilityChanged -= Current_VisibilityChanged;
         }
 
         /// <summary>
@@ -673,16 +678,21 @@ namespace ZALVILIX
             {
                 this.torbeNix = new TorbeNix();
             }
-            // A handler is added on every call. StopAds and Dispose remove one each. Removing with
-            // a new delegate instance works because delegates compare equal on target and method.
-            // Removing a handler that is not attached does nothing.
+            // The handler is removed before it is added, so a second call keeps one; StopAds and
+            // Dispose remove it. Removing with a new delegate instance works because delegates
+            // compare equal on target and method. Removing a handler that is not attached does
+            // nothing.
+            this.torbeNix.NewAdAvailable -= new TorbeNix.OnNewAdAvailable(torbeNix_NewAdAvailable);
             this.torbeNix.NewAdAvailable += new TorbeNix.OnNewAdAvailable(torbeNix_NewAdAvailable);
 
             // Update TorbeNix Properties
-            this._adSpaceHeight = 100;
+            // Fallback sizes for when neither a property nor the Loaded handler set a height or a
+            // width, for example when StartAds runs before Loaded.
+            if (this._adSpaceHeight == 0)
+            {
+                this._adSpaceHeight = 100;
+            }
 
-            // Fallback size for when neither a property nor the Loaded handler set a width, for
-            // example when StartAds runs before Loaded.
             if (this._adSpaceWidth == 0)
             {
                 this._adSpaceWidth = 480;
@@ -693,8 +703,7 @@ namespace ZALVILIX
                 this._adInterval = 60000;
             }
 
-            // Every call pushes the full configuration to TorbeNix. The height pushed is always the
-            // fixed 100 set just above, whatever AdSpaceHeight or the Loaded handler stored.
+            // Every call pushes the full configuration to TorbeNix.
             this.torbeNix.Adspace = this._adspace;
             this.torbeNix.Pub = this._pub;
             this.torbeNix.AdSpaceHeight = this._adSpaceHeight;
@@ -905,8 +914,9 @@ namespace ZALVILIX
                 this.adViewer.WebViewButtonCloseTap += new AdViewer.OnWebViewButtonCloseTap(adViewer_WebViewButtonCloseTap);
                 this.popup.Child = this.adViewer;
                 this.popup.IsOpen = true;
-                // Closed is subscribed each time the viewer opens. popup_Closed unsubscribes,
-                // which keeps it to one handler per opening.
+                // Closed is subscribed each time the viewer opens, after removing any earlier
+                // subscription; popup_Closed unsubscribes. This keeps one handler on the popup.
+                this.popup.Closed -= this.popup_Closed;
                 this.popup.Closed += this.popup_Closed;
 
                 // Stops ad fetching while the full-screen ad is open. popup_Closed requests a new

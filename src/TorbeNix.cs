@@ -375,11 +375,13 @@ namespace ZALVILIX
         public async Task GetAd()
         {
             // The timer's due time is zero, so the first request starts at once on a thread-pool
-            // thread. Calling GetAd again replaces the timer without disposing the old one.
+            // thread. Calling GetAd again disposes the old timer, so one loop runs.
             await cleanUpIsoStore();
             object myState = new object();
             //Set the TorbeNix Networks Loop - and start the loop
             TimerCallback cb = new TimerCallback(adTimer_Tick);
+            if (getAdLoop != null)
+                getAdLoop.Dispose();
             getAdLoop = new System.Threading.Timer(cb, myState, 0, this._adInterval);
         }
         /// <summary>
@@ -418,8 +420,12 @@ namespace ZALVILIX
         public async Task GetInterstitialAd()
         {
             // The interstitial is requested once, directly, without the timer loop. The flag makes
-            // notifyUser skip the automatic beacons and the timer restart.
+            // notifyUser skip the automatic beacons and the timer restart. The banner size flags
+            // are cleared, so a full-screen size is asked for.
             interstitialAd = true;
+            medrectAd = false;
+            leader = false;
+            sky = false;
             await cleanUpIsoStore();
             await getAdFileAsync();
         }
@@ -487,8 +493,9 @@ namespace ZALVILIX
         {
             Geolocator myGeoLocator = null;
             // Location is read only when allowed. The timeout is 10 seconds, and a fix up to 5
-            // minutes old is accepted. If access is denied, _gps keeps its earlier value, which
-            // may be empty or set by the caller.
+            // minutes old is accepted. If no fix can be had (access denied, the location service
+            // off or the timeout passed), _gps keeps its earlier value, which may be empty or set
+            // by the caller.
             if (_locationUseOK)
             {
                 myGeoLocator = new Geolocator();
@@ -499,9 +506,10 @@ namespace ZALVILIX
                         var myGeoCoordinates = myGeoPosition.Coordinate;
                         // Latitude and longitude are joined by a URL-encoded comma, for example
                         // 51.5 and -0.12 give "51.5%2C-0.12".
-                        _gps = myGeoCoordinates.Point.Position.Latitude + "%2C" + myGeoCoordinates.Point.Position.Longitude;
+                        _gps = myGeoCoordinates.Point.Position.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%2C"
+                            + myGeoCoordinates.Point.Position.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
-                catch (System.UnauthorizedAccessException)
+                catch (Exception)
                 {
                 }
             }
@@ -596,7 +604,7 @@ namespace ZALVILIX
             else
                 sb.Append("&portrait=false");
 
-            sb.Append("&session="+_session);
+            sb.Append("&session="+System.Uri.EscapeDataString(_session));
 
             // If the advertising ID cannot be read, no device identifier is sent. An empty ID is
             // replaced by Globals.DeviceID under the ownid parameter.
@@ -826,14 +834,17 @@ namespace ZALVILIX
             }
             else if (_adType == "IMG")
             {
-                // An image ad without a link is only logged; no subscriber is notified and the
-                // beacons are not fired. The timer is never restarted from this branch, because
-                // that happens only in notifyUser.
+                // An image ad without a link is reported as error 108, and notifyUser restarts the
+                // timer.
                 if (_link == string.Empty)
                 {
                     string dbgInfo = "";
                     if (returnDoc != null) dbgInfo = returnDoc.ToString();
                     ErrorLog.PutError("no Image url specified in Response XML", "", "", dbgInfo, this);
+                    _status = "error";
+                    _errorCode = "108";
+                    _errorDescription = "no Image url specified in Response XML";
+                    notifyUser();
                 }
                 ///we have the link - get the ad image file
                 else
@@ -902,10 +913,11 @@ namespace ZALVILIX
                                                                     });
                 }
                 // Beacons are fired automatically for every non-interstitial ad, right after the
-                // subscribers have been notified. For interstitials the caller must use
-                // callBeacons.
+                // subscribers have been notified, and marked fired so callBeacons does not fire
+                // them again. For interstitials the caller must use callBeacons.
                 if (!interstitialAd)
                 {
+                    _beaconsFired = true;
                     foreach (string beacon in beacons)
                     {
                         await myDataAccess.GetBeaconAsync(beacon, this);
@@ -943,15 +955,16 @@ namespace ZALVILIX
         /// </summary>
         public async void callBeacons()
         {
-            // Fires each beacon at most once per ad: _beaconsFired is cleared only when a new ad
-            // request starts, so repeated calls for the same ad do nothing.
+            // Fires each beacon at most once per ad: _beaconsFired is set before the first beacon
+            // and cleared only when a new ad request starts, so repeated calls for the same ad,
+            // even while the first is still firing, do nothing.
             if (beacons != null && beacons.Count > 0 && !_beaconsFired)
             {
+                _beaconsFired = true;
                 foreach (string beacon in beacons)
                 {
                     await myDataAccess.GetBeaconAsync(beacon, this);
                 }
-                _beaconsFired = true;
             }
         }
 

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using Windows.Devices.Geolocation;
 using Xunit;
 
 namespace ZALVILIX.Tests;
@@ -71,6 +73,8 @@ public sealed class TorbeNixTests
         Assert.Contains("/landing/", torbeNix.Uri);
         Assert.Contains("&dimension=mma", LastRequest());
         await Eventually(() => BeaconHits(torbeNix).Count == 2);
+        torbeNix.callBeacons();
+        await Task.Delay(500);
         Assert.Equal(new[] { "n=1", "n=2" }, BeaconHits(torbeNix).Select(hit => hit.Split('&').Last()).Order());
     }
 
@@ -98,6 +102,17 @@ public sealed class TorbeNixTests
     }
 
     [Fact]
+    public async Task InterstitialAfterABannerOnTheSameInstanceAsksForTheFullScreen()
+    {
+        var torbeNix = NewTorbeNix();
+        await Fetch(torbeNix, torbeNix.GetMedRectAd);
+
+        await Fetch(torbeNix, torbeNix.GetInterstitialAd);
+
+        Assert.EndsWith("&dimensionstrict=true&dimension=full_768x1024", LastRequest());
+    }
+
+    [Fact]
     public async Task InterstitialFiresNoBeaconUntilCallBeaconsWhichFiresEachOnce()
     {
         var torbeNix = NewTorbeNix();
@@ -110,8 +125,8 @@ public sealed class TorbeNixTests
         Assert.Empty(BeaconHits(torbeNix));
 
         torbeNix.callBeacons();
-        await Eventually(() => torbeNix.BeaconsFired);
         torbeNix.callBeacons();
+        await Eventually(() => BeaconHits(torbeNix).Count == 2);
         await Task.Delay(500);
 
         Assert.Equal(2, BeaconHits(torbeNix).Count);
@@ -134,6 +149,27 @@ public sealed class TorbeNixTests
         Assert.True(answer.NewAd);
         Assert.Equal("error", torbeNix.Status);
         Assert.Equal("84", answer.Code);
+    }
+
+    [Fact]
+    public async Task LocationWithoutAFixStillAsksForTheAd()
+    {
+        Exception denied = Geolocator.Failure;
+        Geolocator.Failure = new COMException("This operation returned because the timeout period expired.", unchecked((int)0x800705B4));
+        try
+        {
+            var torbeNix = NewTorbeNix();
+            torbeNix.Gps = "53.8%2C-1.55";
+
+            var answer = await Fetch(torbeNix, torbeNix.GetInterstitialAd);
+
+            Assert.True(answer.NewAd);
+            Assert.Contains("&gps=53.8%2C-1.55", LastRequest());
+        }
+        finally
+        {
+            Geolocator.Failure = denied;
+        }
     }
 
     private static string ClosedPort()
@@ -248,6 +284,7 @@ public sealed class TorbeNixTests
     [Theory]
     [InlineData(200, "<response><status>success</status></response>", "Unknown ad type from Ralvato:")]
     [InlineData(200, "VIDEO", "Unknown ad type from Ralvato:VIDEO")]
+    [InlineData(200, "<response><status>success</status><ads><ad id=\"7\" type=\"IMG\"><action target=\"http://ads.example/\"/></ad></ads></response>", "no Image url specified in Response XML")]
     [InlineData(200, "<response><status>success</status><ads><ad id=\"7\" type=\"IMG\"><link>http://ads.example/a.png</ads></response>", "Invalid XML was retrieved")]
     [InlineData(500, "IMG", "Communications failure retrieving ad: InternalServerError")]
     public async Task UnusableAnswerArrivesAsError108(int status, string body, string description)

@@ -46,12 +46,15 @@ namespace Windows.Devices.Geolocation
 
     public sealed class Geolocator
     {
+        // What GetGeopositionAsync fails with: by default as Windows answers an app that has no location
+        // access; a test may set another of its failures.
+        public static Exception Failure = new UnauthorizedAccessException("Access to location is denied.");
+
         public uint? DesiredAccuracyInMeters { get; set; }
 
-        // As Windows answers an app that has no location access.
         public Task<Geoposition> GetGeopositionAsync(TimeSpan maximumAge, TimeSpan timeout)
         {
-            return Task.FromException<Geoposition>(new UnauthorizedAccessException("Access to location is denied."));
+            return Task.FromException<Geoposition>(Failure);
         }
     }
 }

@@ -374,7 +374,8 @@ namespace ZALVILIX
         /// <returns></returns>
         public async Task GetAd()
         {
-            // The timer's due time is zero, so the first request starts at once on a thread-pool
+            // The timer is started with a due time of zero only once it is in getAdLoop, where the
+            // first tick looks for it, so the first request starts at once on a thread-pool
             // thread. Calling GetAd again disposes the old timer, so one loop runs.
             await cleanUpIsoStore();
             object myState = new object();
@@ -382,7 +383,8 @@ namespace ZALVILIX
             TimerCallback cb = new TimerCallback(adTimer_Tick);
             if (getAdLoop != null)
                 getAdLoop.Dispose();
-            getAdLoop = new System.Threading.Timer(cb, myState, 0, this._adInterval);
+            getAdLoop = new System.Threading.Timer(cb, myState, Timeout.Infinite, this._adInterval);
+            getAdLoop.Change(0, this._adInterval);
         }
         /// <summary>
         /// Asynchronus call to get MedRect Ad, Medrect ads do not display when Data Plan is Restricted

@@ -106,6 +106,8 @@ public sealed class TorbeNixTests
     {
         var torbeNix = NewTorbeNix();
         await Fetch(torbeNix, torbeNix.GetMedRectAd);
+        await Eventually(() => BeaconHits(torbeNix).Count == 2);
+        await Task.Delay(500);
 
         await Fetch(torbeNix, torbeNix.GetInterstitialAd);
 

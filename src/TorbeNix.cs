@@ -702,15 +702,15 @@ namespace ZALVILIX
                             {
                                 // Only the local names of the elements are compared, so any XML
                                 // namespace on the response is ignored.
-                                foreach (XElement with_1 in returnDoc.Root.Elements())
+                                foreach (XElement element in returnDoc.Root.Elements())
                                 {
-                                    if (with_1.Name.LocalName == "status")
+                                    if (element.Name.LocalName == "status")
                                     {
-                                        _status = with_1.Value;
+                                        _status = element.Value;
                                     }
-                                    else if (with_1.Name.LocalName == "error")
+                                    else if (element.Name.LocalName == "error")
                                     {
-                                        foreach (XElement error in with_1.Elements())
+                                        foreach (XElement error in element.Elements())
                                         {
                                             if (error.Name.LocalName == "code")
                                                 _errorCode = error.Value;
@@ -718,9 +718,9 @@ namespace ZALVILIX
                                                 _errorDescription = error.Value;
                                         }
                                     }
-                                    else if (with_1.Name.LocalName == "user")
+                                    else if (element.Name.LocalName == "user")
                                     {
-                                        foreach (XElement id in with_1.Elements())
+                                        foreach (XElement id in element.Elements())
                                         {
                                             if (id.Name.LocalName == "id")
                                             {
@@ -728,65 +728,65 @@ namespace ZALVILIX
                                             }
                                         }
                                     }
-                                    else if (with_1.Name.LocalName == "ads")
+                                    else if (element.Name.LocalName == "ads")
                                     {
-                                        foreach (XElement adds in with_1.Elements())
+                                        foreach (XElement ad in element.Elements())
                                         {
-                                            if (adds.Name.LocalName == "ad")
+                                            if (ad.Name.LocalName == "ad")
                                             {
                                                 //Can have multiple ads coming in
                                                 //Get attributes of ad
-                                                foreach (XAttribute with_2 in adds.Attributes())
+                                                foreach (XAttribute adAttribute in ad.Attributes())
                                                 {
-                                                    if (with_2.Name.LocalName == "id")
-                                                        _adId = with_2.Value;
-                                                    else if (with_2.Name.LocalName == "type")
-                                                        _adType = with_2.Value;
+                                                    if (adAttribute.Name.LocalName == "id")
+                                                        _adId = adAttribute.Value;
+                                                    else if (adAttribute.Name.LocalName == "type")
+                                                        _adType = adAttribute.Value;
                                                 }
 
                                                 //Get ad elements
-                                                foreach (XElement adelm in adds.Elements())
+                                                foreach (XElement adElement in ad.Elements())
                                                 {
-                                                    if (adelm.Name.LocalName == "log-id")
-                                                        _logId = adelm.Value;
-                                                    else if (adelm.Name.LocalName == "valid")
+                                                    if (adElement.Name.LocalName == "log-id")
+                                                        _logId = adElement.Value;
+                                                    else if (adElement.Name.LocalName == "valid")
                                                     {
-                                                        foreach (XAttribute with_3 in adelm.Attributes())
+                                                        foreach (XAttribute validAttribute in adElement.Attributes())
                                                         {
-                                                            if (with_3.Name.LocalName == "start")
-                                                                _validStart = with_3.Value;
-                                                            else if (with_3.Name.LocalName == "end")
-                                                                _validEnd = with_3.Value;
-                                                            else if (with_3.Name.LocalName == "max")
-                                                                _validMax = with_3.Value;
+                                                            if (validAttribute.Name.LocalName == "start")
+                                                                _validStart = validAttribute.Value;
+                                                            else if (validAttribute.Name.LocalName == "end")
+                                                                _validEnd = validAttribute.Value;
+                                                            else if (validAttribute.Name.LocalName == "max")
+                                                                _validMax = validAttribute.Value;
                                                         }
                                                     }
-                                                    else if (adelm.Name.LocalName == "mediadata")
+                                                    else if (adElement.Name.LocalName == "mediadata")
                                                     {
-                                                        _mediaData = adelm.Value;
+                                                        _mediaData = adElement.Value;
                                                     }
-                                                    else if (adelm.Name.LocalName == "link")
-                                                        _link = adelm.Value;
-                                                    else if (adelm.Name.LocalName == "action")
+                                                    else if (adElement.Name.LocalName == "link")
+                                                        _link = adElement.Value;
+                                                    else if (adElement.Name.LocalName == "action")
                                                     {
-                                                        foreach (XAttribute with_4 in adelm.Attributes())
+                                                        foreach (XAttribute actionAttribute in adElement.Attributes())
                                                         {
-                                                            if (with_4.Name.LocalName == "target")
-                                                                _actionTarget = with_4.Value;
-                                                            else if (with_4.Name.LocalName == "type")
-                                                                _actionType = with_4.Value;
-                                                            else if (with_4.Name.LocalName == "acc")
-                                                                _actionAcc = with_4.Value;
+                                                            if (actionAttribute.Name.LocalName == "target")
+                                                                _actionTarget = actionAttribute.Value;
+                                                            else if (actionAttribute.Name.LocalName == "type")
+                                                                _actionType = actionAttribute.Value;
+                                                            else if (actionAttribute.Name.LocalName == "acc")
+                                                                _actionAcc = actionAttribute.Value;
                                                         }
                                                     }
-                                                    else if (adelm.Name.LocalName == "adtext")
-                                                        _adText = adelm.Value;
-                                                    else if (adelm.Name.LocalName == "beacons")
+                                                    else if (adElement.Name.LocalName == "adtext")
+                                                        _adText = adElement.Value;
+                                                    else if (adElement.Name.LocalName == "beacons")
                                                     {
-                                                        foreach (XElement beacons in adelm.Elements())
+                                                        foreach (XElement beacon in adElement.Elements())
                                                         {
-                                                            if (beacons.Name.LocalName == "beacon")
-                                                                this.beacons.Add(beacons.Value);
+                                                            if (beacon.Name.LocalName == "beacon")
+                                                                this.beacons.Add(beacon.Value);
                                                         }
                                                     }
                                                 } // for each ad element

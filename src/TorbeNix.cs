@@ -130,7 +130,7 @@ namespace ZALVILIX
         private bool _coppa;
         private bool _formatStrict;
         private string _adImageFileName;
-        private string adImageFileName = "adImage";
+        private string adImageFileNamePrefix = "adImage";
         private string _adImageFileNameSuffix;
         private bool interstitialAd = false;
         private bool medrectAd = false;
@@ -378,12 +378,10 @@ namespace ZALVILIX
             // first tick looks for it, so the first request starts at once on a thread-pool
             // thread. Calling GetAd again disposes the old timer, so one loop runs.
             await cleanUpIsoStore();
-            object myState = new object();
             //Set the TorbeNix Networks Loop - and start the loop
-            TimerCallback cb = new TimerCallback(adTimer_Tick);
             if (getAdLoop != null)
                 getAdLoop.Dispose();
-            getAdLoop = new System.Threading.Timer(cb, myState, Timeout.Infinite, this._adInterval);
+            getAdLoop = new System.Threading.Timer(adTimer_Tick, new object(), Timeout.Infinite, this._adInterval);
             getAdLoop.Change(0, this._adInterval);
         }
         /// <summary>
@@ -452,7 +450,7 @@ namespace ZALVILIX
                         {
                             // Removes only files whose names start with "adImage" and are longer
                             // than that prefix, so other files in the app folder are kept.
-                            if (file.Name.Length > adImageFileName.Length && file.Name.Substring(0, adImageFileName.Length) == adImageFileName)
+                            if (file.Name.Length > adImageFileNamePrefix.Length && file.Name.Substring(0, adImageFileNamePrefix.Length) == adImageFileNamePrefix)
                                 await file.DeleteAsync();
                         }
                     }
@@ -488,7 +486,7 @@ namespace ZALVILIX
 
         /// <summary>
         /// First stage of getting an Ad method asynchronously calls the Soma Network server to get an XML of the Ad details
-        /// Illuminates on Data Access object the NewFileAvailable event, which calls the next stage of ad downloading
+        /// Subscribes to the Data Access object's NewFileAvailable event, which calls the next stage of ad downloading
         /// </summary>
         /// <returns></returns>
         private async Task getAdFileAsync()
@@ -895,23 +893,18 @@ namespace ZALVILIX
                 if (GetAdError != null && _status == "error")
                 {
 
-                    object myState = new object();
-                    EventArgs myEArgs = new EventArgs();
                     // GetAdError runs on the caller's thread, which may be a timer thread, whereas
                     // NewAdAvailable below is marshalled to the UI dispatcher.
-                    this.GetAdError(myState, _errorCode, _errorDescription);
+                    this.GetAdError(new object(), _errorCode, _errorDescription);
                 }
                 else if (NewAdAvailable != null)
                 {
                     // broadcast event we have an image.
-                    TorbeNix obj = this;
-                    object myState = new object();
-                    EventArgs myEArgs = new EventArgs();
                     // This event is raised on the main view's dispatcher, so handlers can work
                     // with UI objects such as the BitmapImage.
                     await Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
                                                                     {
-                                                                        obj.NewAdAvailable(myState, myEArgs);
+                                                                        this.NewAdAvailable(new object(), new EventArgs());
                                                                     });
                 }
                 // Beacons are fired automatically for every non-interstitial ad, right after the

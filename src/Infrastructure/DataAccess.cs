@@ -76,12 +76,6 @@ namespace ZALVILIX.Infrastructure
                     // type so returnContentType is never left unset by a successful read.
                     torbeNix.returnContentType = "application/octet-stream";
                 }
-
-                bool readStatus = torbeNix.returnStream.CanRead;
-                bool seekStatus = torbeNix.returnStream.CanSeek;
-                bool timeoutStatus = torbeNix.returnStream.CanTimeout;
-                long lengthStatus = torbeNix.returnStream.Length;
-                long positionStatus = torbeNix.returnStream.Position;
             }
             catch (WebException webEx)
             {
@@ -91,7 +85,7 @@ namespace ZALVILIX.Infrastructure
                 // and status are recorded instead.
                 if ((webEx.Status.ToString() == "Timeout") || (webEx.Response == null))
                 {
-                    torbeNix.errorMessage1 = webEx.Message.ToString();
+                    torbeNix.errorMessage1 = webEx.Message;
                     torbeNix.errorMessage3 = webEx.Status.ToString();
                 }
                 else
@@ -99,7 +93,7 @@ namespace ZALVILIX.Infrastructure
                     // Only reached when a response exists, so the status code and description come
                     // from the server reply.
                     HttpWebResponse resp = (HttpWebResponse)webEx.Response;
-                    torbeNix.errorMessage3 = resp.StatusDescription.ToString();
+                    torbeNix.errorMessage3 = resp.StatusDescription;
                     torbeNix.errorMessage1 = resp.StatusCode.ToString();
                 }
             }
@@ -119,16 +113,6 @@ namespace ZALVILIX.Infrastructure
                 // errorMessage1 before using returnStream.
                 if (this.NewFileAvailable != null)
                 {
-                    // returnStream stays unset when the try failed before reading it; the event
-                    // still fires, and errorMessage1 tells the handler of the failure.
-                    if (torbeNix.returnStream != null)
-                    {
-                        bool readStatus = torbeNix.returnStream.CanRead;
-                        bool seekStatus = torbeNix.returnStream.CanSeek;
-                        bool timeoutStatus = torbeNix.returnStream.CanTimeout;
-                        long lengthStatus = torbeNix.returnStream.Length;
-                        long positionStatus = torbeNix.returnStream.Position;
-                    }
                     this.NewFileAvailable();
                 }
             }
@@ -163,7 +147,7 @@ namespace ZALVILIX.Infrastructure
                 httpResponse = await httpClient.GetAsync(beaconUrl);
                 // Reading the body completes the request; the content itself is not used, only
                 // whether the ping succeeded.
-                string contenredByLine = await httpResponse.Content.ReadAsStringAsync();
+                await httpResponse.Content.ReadAsStringAsync();
             }
             catch (WebException webEx)
             {
@@ -171,13 +155,13 @@ namespace ZALVILIX.Infrastructure
 
                 if ((webEx.Status.ToString() == "Timeout") || (webEx.Response == null))
                 {
-                    torbeNix.errorMessage1 = webEx.Message.ToString();
+                    torbeNix.errorMessage1 = webEx.Message;
                     torbeNix.errorMessage3 = webEx.Status.ToString();
                 }
                 else
                 {
                     HttpWebResponse resp = (HttpWebResponse)webEx.Response;
-                    torbeNix.errorMessage3 = resp.StatusDescription.ToString();
+                    torbeNix.errorMessage3 = resp.StatusDescription;
                     torbeNix.errorMessage1 = resp.StatusCode.ToString();
                 }
             }

@@ -35,8 +35,7 @@ namespace ZALVILIX.Infrastructure
                     {
                         // The identifier is not currently set.  Create a new one.
                         // Populate our UniqueId with a GUID.
-                        Guid g = Guid.NewGuid();
-                        ownId = g.ToString();
+                        ownId = Guid.NewGuid().ToString();
                         //  Stor it for later
                         localSettings.Values[ownIDName] = ownId;
                     }

@@ -381,10 +381,7 @@ namespace ZALVILIX {
         public void showClickThruAd() {
             if (this.AdClick != null) {
                 // Listeners receive a fresh object as sender, not this instance.
-                object dummy = new Object();
-                EventArgs ea = new EventArgs();
-
-                this.AdClick(dummy, ea);
+                this.AdClick(new Object(), new EventArgs());
             }
 
 
@@ -473,10 +470,9 @@ namespace ZALVILIX {
             // Releases the rotation lock set in PreloadInterstitial.
             DisplayInformation.AutoRotationPreferences = DisplayOrientations.None;
             popup.IsOpen = false;
-            EventArgs e = new EventArgs();
 
             if (this.AdClosed != null) {
-                this.AdClosed(this, e);
+                this.AdClosed(this, new EventArgs());
 
             }
         }

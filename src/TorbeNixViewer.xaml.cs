@@ -773,13 +773,10 @@ namespace ZALVILIX
             {
                 popupAd.Begin();
 
-                var autoEvent = new object();
-                var animationTimer = new TimerCallback(animationTimer_Tick);
-
                 // A period of 0 makes the timer fire only once, _popupAdDuration milliseconds
                 // after the ad pops up (10000 by default, so about 10 seconds). The Timer is
                 // stored in a field so that it stays referenced until it fires.
-                this.animationTimer = new Timer(animationTimer, autoEvent, _popupAdDuration, 0);
+                this.animationTimer = new Timer(animationTimer_Tick, new object(), _popupAdDuration, 0);
             }
         }
 
@@ -853,9 +850,7 @@ namespace ZALVILIX
                  * By calling the click we allow the app to track clicks, and
                  * also record analytics.
                  */
-                var autoEvent = new object();
-                var e = new EventArgs();
-                AdClick(autoEvent, e);
+                AdClick(new object(), new EventArgs());
             }
 
             // adClickThruUri starts as an empty string, and empty means no click-through address

@@ -668,11 +668,9 @@ namespace ZALVILIX
                 //popup in
                 popupAd.Begin();
 
-                    object stateInformation = new object();
-                    TimerCallback timerDelegate = new TimerCallback(animationTimer_Tick);
                     // Due time is _popupAdDuration and period is 0, so the callback fires once;
                     // each call replaces animationTimer with a fresh timer.
-                    animationTimer = new Timer(timerDelegate, stateInformation, _popupAdDuration, 0);
+                    animationTimer = new Timer(animationTimer_Tick, new object(), _popupAdDuration, 0);
             }
         }
 
@@ -744,9 +742,7 @@ namespace ZALVILIX
             if (AdClick != null)
             {
                 // Subscribers receive a new plain object as sender, not this control.
-                object newSender = new object();
-                EventArgs newArgs = new EventArgs();
-                AdClick(newSender, newArgs);
+                AdClick(new object(), new EventArgs());
             }
             if (adClickThruUri != String.Empty)
             {

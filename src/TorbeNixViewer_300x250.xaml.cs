@@ -581,11 +581,9 @@ namespace ZALVILIX
             if (PopupAd)
             {
                 this.popupAd.Begin();
-                object myState = new object();
-                System.Threading.TimerCallback customTimerCallback = new System.Threading.TimerCallback(animationTimer_Tick);
                 // A new timer replaces the field on each call; only the latest one is reachable
                 // for Change in animationTimer_Tick.
-                this.animationTimer = new System.Threading.Timer(customTimerCallback, myState, this._popupAdDuration, 0);
+                this.animationTimer = new System.Threading.Timer(animationTimer_Tick, new object(), this._popupAdDuration, 0);
             }
         }
         /// <summary>
@@ -598,7 +596,7 @@ namespace ZALVILIX
             {
                 await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, beginLowerAd);
                 // Disables the one-shot timer after the animation has been queued.
-                this.animationTimer.Change(-1, -1);
+                this.animationTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             }
             catch(Exception ex)
             {
@@ -643,9 +641,7 @@ namespace ZALVILIX
             // delegate/event for ad click
             if (AdClick != null)
             {
-                object sender = new object();
-                EventArgs e = new EventArgs();
-                AdClick(sender, e);
+                AdClick(new object(), new EventArgs());
             }
 
             // show the AdViewer Control popup
@@ -653,13 +649,11 @@ namespace ZALVILIX
             {
                 // keep the current orientation while the click-through ad is shown
                 Rect bounds = Window.Current.Bounds;
-                var h = bounds.Height;
-                var w = bounds.Width;
 
-                // A square window (h equal to w) locks to landscape. popup_Closed puts back the
-                // preference saved here.
+                // A square window (height equal to width) locks to landscape. popup_Closed puts
+                // back the preference saved here.
                 App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
-                if (h > w)
+                if (bounds.Height > bounds.Width)
                 {
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
                 }
@@ -668,7 +662,7 @@ namespace ZALVILIX
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Landscape;
                 }
 
-                // stream - bool showDomain, showNavigation, showAdLabel, showSpinner, url, img, adLabel, background, popupParameter, pixelWidth, pixelHeight   
+                // AdViewer - bool webViewUsed, imageAdUsed, textBlockMessageUsed, buttonClosedUsed, adImageUrl, adImage, messageText, BackgroundRequested, popup, torbeNix, interstitial
                 if (this.popup == null)
                 {
                     // The Popup is reused across clicks, but a new AdViewer becomes its child each

@@ -651,7 +651,7 @@ namespace ZALVILIX
                 // Raises short durations to the minimum. For example, 3000 is stored as 10000.
                 if (this._popupAdDuration < 10000)
                 {
-                    this. _popupAdDuration = 10000;
+                    this._popupAdDuration = 10000;
                 }
             }
         }
@@ -805,14 +805,10 @@ namespace ZALVILIX
             {
                 this.popupAd.Begin();
 
-                object o = new object();
-
                 // Lower the ad once the popup duration has elapsed
-                TimerCallback tcb = new TimerCallback(animationTimer_Tick);
-
                 // A period of 0 makes the timer fire once, after _popupAdDuration ms. Each popup
                 // replaces animationTimer with a new one.
-                this.animationTimer = new Timer(tcb, o, this._popupAdDuration, 0);
+                this.animationTimer = new Timer(animationTimer_Tick, new object(), this._popupAdDuration, 0);
             }
         }
 
@@ -884,15 +880,13 @@ namespace ZALVILIX
             if (this.adClickThruUri != String.Empty)
             {
                 // Set rotation preference based on display ratio
-                var t = Window.Current.Bounds;
-                var h = t.Height;
-                var w = t.Width;
+                var bounds = Window.Current.Bounds;
 
                 // Locks rotation to the current shape while the full-screen ad is shown. For
                 // example, 480 wide by 800 high gives Portrait, and a square window gives
                 // Landscape. popup_Closed restores App.OldAutoRotationPreferences.
                 App.OldAutoRotationPreferences = DisplayInformation.AutoRotationPreferences;
-                if (h > w)
+                if (bounds.Height > bounds.Width)
                 {
                     DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
                 }
